@@ -228,7 +228,7 @@ namespace HaarDetection
 
                     // The largest rectangle by area wins.
                     var resRect = rectList.OrderByDescending(r => r.Area()).FirstOrDefault();
-                    if (resRect != Rect.Empty)
+                    if (resRect != default(Rect))
                     {
                         var newPhotoRect = new Rect(resRect.Location, resRect.Size);
                         face.UpdatePhotoRect(newPhotoRect, scale);

@@ -27,8 +27,8 @@ namespace HaarDetection
                     Cv2.Resize(grayMat, grayMat, new Size(grayMat.Width*stepOneScale, grayMat.Height*stepOneScale), 0, 0,
                         InterpolationFlags.Area);
 
-                    CascadeClassifier faceCascade = new CascadeClassifier(Path.Combine(workingDirectory, "Resources\\haarcascade_frontalface_alt.xml"));
-                    CascadeClassifier faceTreeCascade = new CascadeClassifier(Path.Combine(workingDirectory, "Resources\\haarcascade_frontalface_alt_tree.xml"));
+                    CascadeClassifier faceCascade = new CascadeClassifier(Path.Combine(workingDirectory, "Resources/haarcascade_frontalface_alt.xml"));
+                    CascadeClassifier faceTreeCascade = new CascadeClassifier(Path.Combine(workingDirectory, "Resources/haarcascade_frontalface_alt_tree.xml"));
                     // The tree cascade is tried first; the alt cascade runs only if it finds
                     // nothing.
                     var obtainedFaces = faceTreeCascade.DetectMultiScale(grayMat, 1.01, 3, 0, new Size(40, 40));
@@ -54,7 +54,7 @@ namespace HaarDetection
                     Cv2.Resize(grayMat, grayMat, new Size(grayMat.Width*stepTwoScale, grayMat.Height*stepTwoScale), 0, 0,
                         InterpolationFlags.Area);
 
-                    CascadeClassifier eyesTreeCascade = new CascadeClassifier(Path.Combine(workingDirectory, "Resources\\haarcascade_eye_tree_eyeglasses.xml"));
+                    CascadeClassifier eyesTreeCascade = new CascadeClassifier(Path.Combine(workingDirectory, "Resources/haarcascade_eye_tree_eyeglasses.xml"));
 
                     var scaleFactor = 1.02;
                     var minNeighbours = 3;

@@ -19,13 +19,13 @@ namespace HaarDetection
                 flatedBGR.ConvertTo(flatedBGR32f, MatType.CV_32FC3);
                 // The run stops after 10 iterations or a shift below 1. It makes 3 attempts seeded
                 // with k-means++ and keeps the best one.
-                Cv2.Kmeans(flatedBGR32f, colors, labels, new TermCriteria(CriteriaType.MaxIter | CriteriaType.Eps, 10, 1), 3, KMeansFlags.PpCenters, centers);
+                Cv2.Kmeans(flatedBGR32f, colors, labels, new TermCriteria(CriteriaTypes.MaxIter | CriteriaTypes.Eps, 10, 1), 3, KMeansFlags.PpCenters, centers);
                 
                 var dst = src.EmptyClone();
 
-                using (var dstMat = new MatOfByte3(dst))
-                using (var labelsMat = new MatOfInt(labels))
-                using (var centersMat = new MatOfFloat(centers))
+                using (var dstMat = new Mat<Vec3b>(dst))
+                using (var labelsMat = new Mat<int>(labels))
+                using (var centersMat = new Mat<float>(centers))
                 {
                     var dstIndexer = dstMat.GetIndexer();
                     var labelsIndexer = labelsMat.GetIndexer();
