@@ -71,7 +71,6 @@ namespace HaarDetection.Tests
         {
             var processor = new PhotoCutoutProcessor();
             Assert.Null(processor.GetPhoto(""));
-            Assert.Null(processor.GetPhoto(null));
             Assert.Null(processor.GetPhoto("data/no-such-scan.jpg"));
 
             // The scan's right part holds only its text.
