@@ -16,8 +16,8 @@ namespace HaarDetection
             refWidth = (int)System.Math.Round(refWidth * face.ScaleFactor);
             refHeight = (int)System.Math.Round(refHeight * face.ScaleFactor);
             var fr = face.GetFaceRect();
-            DetectedFace flippedFace = new DetectedFace(Rect.FromLTRB(refWidth - 1 - fr.Right, refHeight - 1 - fr.Bottom, refWidth - 1 - fr.Left, refHeight - 1 - fr.Top), face.ScaleFactor);
-            var flippedFaceEyes = face.GetEyesRects().Select(er => Rect.FromLTRB(fr.Width - 1 - er.Right, fr.Height - 1 - er.Bottom, fr.Width - 1 - er.Left, fr.Height - 1 - er.Top));
+            DetectedFace flippedFace = new DetectedFace(Rect.FromLTRB(refWidth - fr.Right, refHeight - fr.Bottom, refWidth - fr.Left, refHeight - fr.Top), face.ScaleFactor);
+            var flippedFaceEyes = face.GetEyesRects().Select(er => Rect.FromLTRB(fr.Width - er.Right, fr.Height - er.Bottom, fr.Width - er.Left, fr.Height - er.Top));
             flippedFace.AddEyes(flippedFaceEyes);
             return flippedFace;
         }

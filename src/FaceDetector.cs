@@ -79,7 +79,7 @@ namespace HaarDetection
                                 var imgW = grayFace.Width;
                                 // Eyes found on the mirrored face are mirrored back to unflipped
                                 // face coordinates.
-                                eyesFound = eyesFound.Select(r => Rect.FromLTRB(imgW - 1 - r.Right, r.Top, imgW - 1 - r.Left, r.Bottom)).ToArray();
+                                eyesFound = eyesFound.Select(r => Rect.FromLTRB(imgW - r.Right, r.Top, imgW - r.Left, r.Bottom)).ToArray();
                             }
                             face.AddEyes(eyesFound, stepTwoScale);
                         }

@@ -12,9 +12,10 @@ namespace HaarDetection
         {
             // Mapping a rectangle from the turned image back to the original: a column x in the
             // turned image becomes row imgHeight - x - 1 in the original, so the original's left
-            // and top come from the turned image's top and right edges.
-            var rotr = imgHeight - r.X - 1;
-            var rotl = imgHeight - r.Right - 1;
+            // and top come from the turned image's top and right edges; an exclusive edge e
+            // becomes imgHeight - e.
+            var rotr = imgHeight - r.X;
+            var rotl = imgHeight - r.Right;
 
             return Rect.FromLTRB(r.Y, rotl, r.Bottom, rotr);
         }

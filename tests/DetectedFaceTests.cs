@@ -30,8 +30,8 @@ namespace HaarDetection.Tests
 
             var flipped = face.FlipXy(200, 160);
             Assert.Equal(0.5, flipped.ScaleFactor);
-            Assert.Equal(new Rect(59, 19, 30, 40), flipped.GetFaceRect());
-            Assert.Equal(new[] { new Rect(19, 30, 8, 6) }, flipped.GetEyesRects());
+            Assert.Equal(new Rect(60, 20, 30, 40), flipped.GetFaceRect());
+            Assert.Equal(new[] { new Rect(20, 31, 8, 6) }, flipped.GetEyesRects());
 
             var back = flipped.FlipXy(200, 160);
             Assert.Equal(face.GetFaceRect(), back.GetFaceRect());
