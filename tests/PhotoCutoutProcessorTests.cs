@@ -53,16 +53,38 @@ namespace HaarDetection.Tests
             using (var scan = Cv2.ImRead(ScanPath))
             using (var bitmap = turn == null ? new PhotoCutoutProcessor().GetPhoto(ScanPath) : GetPhoto(scan, turn))
             {
-                Assert.NotNull(bitmap);
-                using (var photo = ToMat(bitmap))
-                using (var match = new Mat())
-                {
-                    Assert.True(photo.Width >= 100 && photo.Height >= 100, $"photo is only {photo.Width}x{photo.Height}");
-                    Cv2.MatchTemplate(scan, photo, match, TemplateMatchModes.CCoeffNormed);
-                    Cv2.MinMaxLoc(match, out _, out double best, out _, out OpenCvSharp.Point at);
-                    Assert.True(best > 0.9, $"best match {best}");
-                    Assert.True(PhotoBox.Contains(new Rect(at, photo.Size())), $"match at {at}, size {photo.Size()}");
-                }
+                var found = FindUprightIn(scan, bitmap);
+                Assert.True(PhotoBox.Contains(found), $"match at {found}");
+            }
+        }
+
+        /// <summary>Asserts that the photo is a large upright piece of the page and gives where it lies.</summary>
+        private static Rect FindUprightIn(Mat page, Bitmap bitmap)
+        {
+            Assert.NotNull(bitmap);
+            using (var photo = ToMat(bitmap))
+            using (var match = new Mat())
+            {
+                Assert.True(photo.Width >= 100 && photo.Height >= 100, $"photo is only {photo.Width}x{photo.Height}");
+                Cv2.MatchTemplate(page, photo, match, TemplateMatchModes.CCoeffNormed);
+                Cv2.MinMaxLoc(match, out _, out double best, out _, out OpenCvSharp.Point at);
+                Assert.True(best > 0.9, $"best match {best}");
+                return new Rect(at, photo.Size());
+            }
+        }
+
+        /// <summary>
+        /// The photo of a page turned 90 degrees counterclockwise may reach the turned image's edge:
+        /// mapping it back must not leave the page.
+        /// </summary>
+        [Fact]
+        public void GetPhoto_ReturnsThePhotoThatReachesTheEdgeOfAPageTurnedCounterclockwise()
+        {
+            using (var scan = Cv2.ImRead(ScanPath))
+            using (var page = scan.Flip(FlipMode.Y)[new Rect(0, 0, 720, scan.Height)].Clone())
+            using (var bitmap = GetPhoto(page, RotateFlags.Rotate90Counterclockwise))
+            {
+                FindUprightIn(page, bitmap);
             }
         }
 
