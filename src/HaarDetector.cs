@@ -65,13 +65,12 @@ namespace HaarDetection
 
                 if (!detectedFace.IsUpsideDown)
                 {
-                    // Left and right are both 0 here, so this zone has zero width.
-                    var bottomRect = Rect.FromLTRB(0, srcImageSize.Height / 2, 0, srcImageSize.Height);
+                    var bottomRect = Rect.FromLTRB(0, srcImageSize.Height / 2, srcImageSize.Width, srcImageSize.Height);
                     placementZone = new[] { topRects, bottomRect, };
                 }
                 else
                 {
-                    var topRect = Rect.FromLTRB(0, 0, 0, srcImageSize.Height / 2);
+                    var topRect = Rect.FromLTRB(0, 0, srcImageSize.Width, srcImageSize.Height / 2);
                     placementZone = new[] { topRects, topRect, };
                 }
             }

@@ -88,6 +88,28 @@ namespace HaarDetection.Tests
             }
         }
 
+        /// <summary>
+        /// On a portrait page the photo must lie in the upper half of the upright page: one in the
+        /// lower half is not taken, upside down too.
+        /// </summary>
+        [Theory]
+        [InlineData(0, null, true)]
+        [InlineData(440, null, false)]
+        [InlineData(0, RotateFlags.Rotate180, true)]
+        [InlineData(440, RotateFlags.Rotate180, false)]
+        public void GetPhoto_TakesOnlyAPhotoInTheUpperHalfOfAPortraitPage(int top, RotateFlags? turn, bool taken)
+        {
+            using (var scan = Cv2.ImRead(ScanPath))
+            using (var page = new Mat(1000, scan.Width, scan.Type(), Scalar.White))
+            {
+                scan.CopyTo(page[new Rect(0, top, scan.Width, scan.Height)]);
+                using (var bitmap = GetPhoto(page, turn))
+                {
+                    Assert.Equal(taken, bitmap != null);
+                }
+            }
+        }
+
         [Fact]
         public void GetPhoto_GivesNullForAnEmptyPathAMissingFileOrAPageWithNoFace()
         {
