@@ -11,10 +11,10 @@ namespace HaarDetection
         private const int StepOneWidth = 300;
         private const int StepTwoWidth = 600;
 
-        public DetectedFace[] Detect(Mat inputFile)
+        public DetectedFace[] Detect(Mat inputMat)
         {
             string workingDirectory = Environment.CurrentDirectory;
-            using (var srcMat = inputFile.Clone()) 
+            using (var srcMat = inputMat.Clone()) 
             {
                 List<DetectedFace> faces;
                 //шаг первый. Определяем лица
@@ -38,8 +38,7 @@ namespace HaarDetection
                         obtainedFaces = faceCascade.DetectMultiScale(grayMat, 1.025, 3, 0, new Size(40, 40));
                     }
                     // Only face widths between 30 and 105 pixels on the 300-pixel image are kept.
-                    var tempFaces = obtainedFaces.Where(r=> r.Width < 105f && r.Width > 30f).ToList();
-                    possibleFaces.AddRange(tempFaces);
+                    possibleFaces.AddRange(obtainedFaces.Where(r=> r.Width < 105f && r.Width > 30f));
 
                     faces = possibleFaces.Select(f=>new DetectedFace(f, stepOneScale)).ToList(); 
                 }
@@ -49,7 +48,7 @@ namespace HaarDetection
                 {
                     // Eyes are searched at a 600-pixel longer side, double the face step, so face
                     // rects are rescaled to it.
-                    var stepTwoScale = 600.0/System.Math.Max(srcMat.Width, srcMat.Height);
+                    var stepTwoScale = (double)StepTwoWidth/System.Math.Max(srcMat.Width, srcMat.Height);
                     Cv2.CvtColor(srcMat, grayMat, ColorConversionCodes.BGRA2GRAY);
                     Cv2.Resize(grayMat, grayMat, new Size(grayMat.Width*stepTwoScale, grayMat.Height*stepTwoScale), 0, 0,
                         InterpolationFlags.Area);
