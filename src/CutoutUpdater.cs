@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using System.Dynamic;
 using System.Linq;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 
 namespace HaarDetection
 {
@@ -56,7 +54,7 @@ namespace HaarDetection
         /// <summary>
         /// Candidate search by colour quantizing, dilation and Otsu threshold over all contours.
         /// </summary>
-        private Rect[] GetPlausibleCutoutsV1(Mat roiOnMat, Rect faceRect, bool isUpsideDown)
+        private Rect[] GetPlausibleCutoutsByColours(Mat roiOnMat, Rect faceRect, bool isUpsideDown)
         {
             Point offset;
             Size wholeSize;
@@ -75,18 +73,18 @@ namespace HaarDetection
 
                 Cv2.GaussianBlur(work, work, new Size(9, 9), 1.0, 0.0, BorderTypes.Reflect101);
 
-                using (var matQue = KMeanQuantizing.QuantizeTo(work, 4))
+                using (var quantized = KMeanQuantizing.QuantizeTo(work, 4))
                 {
-                    Cv2.Normalize(matQue, matQue, 0, 255, NormTypes.MinMax);
+                    Cv2.Normalize(quantized, quantized, 0, 255, NormTypes.MinMax);
 
                     var element = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(3, 3));
-                    Cv2.MorphologyEx(matQue, matQue, MorphTypes.Dilate, element);
+                    Cv2.MorphologyEx(quantized, quantized, MorphTypes.Dilate, element);
 
                     // Assumes the quantized image has four channels, as BGRA2GRAY requires.
-                    Cv2.CvtColor(matQue, matQue, ColorConversionCodes.BGRA2GRAY);
+                    Cv2.CvtColor(quantized, quantized, ColorConversionCodes.BGRA2GRAY);
 
-                    Cv2.Threshold(matQue, matQue, 127, 255, ThresholdTypes.Otsu);
-                    var contours = matQue.FindContoursAsArray(RetrievalModes.List, ContourApproximationModes.ApproxSimple,
+                    Cv2.Threshold(quantized, quantized, 127, 255, ThresholdTypes.Otsu);
+                    var contours = quantized.FindContoursAsArray(RetrievalModes.List, ContourApproximationModes.ApproxSimple,
                     offset);
 
                     return FindCutoutCandidates(contours, faceRect, isUpsideDown).ToArray();
@@ -97,7 +95,7 @@ namespace HaarDetection
         /// <summary>
         /// Candidate search by long horizontal and vertical lines, meant to catch frame borders.
         /// </summary>
-        private Rect[] GetPlausibleCutoutsV2(Mat roiOnMat, Rect faceRect, bool isUpsideDown)
+        private Rect[] GetPlausibleCutoutsByLines(Mat roiOnMat, Rect faceRect, bool isUpsideDown)
         {
             Point offset;
             Size wholeSize;
@@ -105,7 +103,7 @@ namespace HaarDetection
 
             using (var work = roiOnMat.Clone())
             {
-                var horizontalStructure = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(5, 5));
+                var closingKernel = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(5, 5));
                 var horizontalKernel = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(85, 1));
                 var verticalKernel = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(1, 85));
 
@@ -116,16 +114,16 @@ namespace HaarDetection
                 {
                     Cv2.Threshold(thresh, thresh, 0, 255, ThresholdTypes.Binary | ThresholdTypes.Otsu );
                     // Closing with a 5x5 kernel bridges small gaps before the line erosion.
-                    Cv2.MorphologyEx(thresh, thresh, MorphTypes.Close, horizontalStructure);
+                    Cv2.MorphologyEx(thresh, thresh, MorphTypes.Close, closingKernel);
 
-                    using (var vertNLoriz = thresh.Clone())
+                    using (var verticalLines = thresh.Clone())
                     {
                         // Eroding with 85x1 and 1x85 kernels keeps only runs at least 85 pixels
                         // long in that direction.
                         Cv2.Erode(thresh, thresh, horizontalKernel);
-                        Cv2.Erode(vertNLoriz, vertNLoriz, verticalKernel);
+                        Cv2.Erode(verticalLines, verticalLines, verticalKernel);
 
-                        Cv2.BitwiseOr(thresh, vertNLoriz, thresh);
+                        Cv2.BitwiseOr(thresh, verticalLines, thresh);
                     }
 
                     var contours = thresh.FindContoursAsArray(RetrievalModes.CComp, ContourApproximationModes.ApproxSimple,
@@ -140,7 +138,7 @@ namespace HaarDetection
         /// Candidate search using the third channel of the quantized image and polygon-simplified
         /// outer contours.
         /// </summary>
-        private Rect[] GetPlausibleCutoutsV3(Mat roiOnMat, Rect faceRect, bool isUpsideDown)
+        private Rect[] GetPlausibleCutoutsByOutlines(Mat roiOnMat, Rect faceRect, bool isUpsideDown)
         {
             Point offset;
             Size wholeSize;
@@ -155,21 +153,21 @@ namespace HaarDetection
 
                 Cv2.GaussianBlur(work, work, new Size(9, 9), 1.0, 0.0, BorderTypes.Reflect101);
 
-                using (var matQue = KMeanQuantizing.QuantizeTo(work, 4))
+                using (var quantized = KMeanQuantizing.QuantizeTo(work, 4))
                 {
-                    var splitHsv = matQue.Split();
-                    splitHsv[2].CopyTo(matQue);
+                    var channels = quantized.Split();
+                    channels[2].CopyTo(quantized);
                     // Split returns new Mats, so every channel is released after the needed one is
                     // copied.
-                    foreach (var mat in splitHsv)
+                    foreach (var mat in channels)
                     {
                         mat?.Dispose();
                     }
 
-                    Cv2.Normalize(matQue, matQue, 0, 255, NormTypes.MinMax);
-                    Cv2.Threshold(matQue, matQue, 127, 255, ThresholdTypes.Otsu);
+                    Cv2.Normalize(quantized, quantized, 0, 255, NormTypes.MinMax);
+                    Cv2.Threshold(quantized, quantized, 127, 255, ThresholdTypes.Otsu);
 
-                    var contours = matQue.FindContoursAsArray(RetrievalModes.External, ContourApproximationModes.ApproxNone,
+                    var contours = quantized.FindContoursAsArray(RetrievalModes.External, ContourApproximationModes.ApproxNone,
                         offset);
 
                     var resCont = new List<Point[]>();
@@ -209,16 +207,16 @@ namespace HaarDetection
 
                 using (var roiOnMat = work.SubMat(area))
                 {
-                    var v1 = GetPlausibleCutoutsV1(roiOnMat, faceRect, face.IsUpsideDown);
-                    var v2 = GetPlausibleCutoutsV2(roiOnMat, faceRect, face.IsUpsideDown);
-                    var v3 = GetPlausibleCutoutsV3(roiOnMat, faceRect, face.IsUpsideDown);
+                    var byColours = GetPlausibleCutoutsByColours(roiOnMat, faceRect, face.IsUpsideDown);
+                    var byLines = GetPlausibleCutoutsByLines(roiOnMat, faceRect, face.IsUpsideDown);
+                    var byOutlines = GetPlausibleCutoutsByOutlines(roiOnMat, faceRect, face.IsUpsideDown);
 
                     // The current photo rect is always included, so it survives unless a candidate
                     // is larger.
                     var rectList = new List<Rect> { face.GetPhotoRect(scale) };
-                    rectList.AddRange(v1);
-                    rectList.AddRange(v2);
-                    rectList.AddRange(v3);
+                    rectList.AddRange(byColours);
+                    rectList.AddRange(byLines);
+                    rectList.AddRange(byOutlines);
 
                     foreach (var r in rectList)
                     {
@@ -230,8 +228,7 @@ namespace HaarDetection
                     var resRect = rectList.OrderByDescending(r => r.Area()).FirstOrDefault();
                     if (resRect != default(Rect))
                     {
-                        var newPhotoRect = new Rect(resRect.Location, resRect.Size);
-                        face.UpdatePhotoRect(newPhotoRect, scale);
+                        face.UpdatePhotoRect(resRect, scale);
                     }
                 }
             }
