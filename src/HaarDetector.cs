@@ -14,10 +14,10 @@ namespace HaarDetection
             // turned image becomes row imgHeight - x - 1 in the original, so the original's left
             // and top come from the turned image's top and right edges; an exclusive edge e
             // becomes imgHeight - e.
-            var rotr = imgHeight - r.X;
-            var rotl = imgHeight - r.Right;
+            var bottom = imgHeight - r.X;
+            var top = imgHeight - r.Right;
 
-            return Rect.FromLTRB(r.Y, rotl, r.Bottom, rotr);
+            return Rect.FromLTRB(r.Y, top, r.Bottom, bottom);
         }
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace HaarDetection
             return detectedFaces
                 .Where(f => IsWellPlaced(f, imageSize))
                 .OrderByDescending(f => f.EyesCount)
-                .ThenByDescending(f => f.GetFaceRect().Width * f.GetFaceRect().Height)
+                .ThenByDescending(f => f.GetFaceRect().Area())
                 .FirstOrDefault();
         }
 
@@ -57,7 +57,7 @@ namespace HaarDetection
             }
             else
             {
-                var topRects = Rect.FromLTRB(
+                var middleRect = Rect.FromLTRB(
                         left: srcImageSize.Width / 3,
                         top: 0,
                         right: srcImageSize.Width / 3 * 2,
@@ -66,12 +66,12 @@ namespace HaarDetection
                 if (!detectedFace.IsUpsideDown)
                 {
                     var bottomRect = Rect.FromLTRB(0, srcImageSize.Height / 2, srcImageSize.Width, srcImageSize.Height);
-                    placementZone = new[] { topRects, bottomRect, };
+                    placementZone = new[] { middleRect, bottomRect, };
                 }
                 else
                 {
                     var topRect = Rect.FromLTRB(0, 0, srcImageSize.Width, srcImageSize.Height / 2);
-                    placementZone = new[] { topRects, topRect, };
+                    placementZone = new[] { middleRect, topRect, };
                 }
             }
 
@@ -220,9 +220,9 @@ namespace HaarDetection
                 var hRects = new List<Rect>();
 
                 const double ratio = 4;
-                foreach (var countour in contours)
+                foreach (var contour in contours)
                 {
-                    var r = Cv2.BoundingRect(countour);
+                    var r = Cv2.BoundingRect(contour);
                     // Blobs under 40 px long or under 10 px thin are discarded as noise.
                     if (Math.Max(r.Width, r.Height) < 40)
                         continue;
@@ -234,14 +234,14 @@ namespace HaarDetection
                     var regionRatio = (double)r.Width / r.Height;
                     if (regionRatio >= ratio)
                     {
-                        hContours.Add(countour);
+                        hContours.Add(contour);
                         hRects.Add(r);
                         continue;
                     }
 
                     if (regionRatio <= 1 / ratio)
                     {
-                        vContours.Add(countour);
+                        vContours.Add(contour);
                         vRects.Add(r);
                         continue;
                     }
