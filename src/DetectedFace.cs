@@ -22,7 +22,7 @@ namespace HaarDetection
         public DetectedFace(Rect faceRect, double scaleFactor = 1)
         {
             ScaleFactor = scaleFactor;
-            _faceRect = new Rect(faceRect.Location, faceRect.Size);
+            _faceRect = faceRect;
 
             // Initial photo rect: 20% of face width added on each side and 37% of height above and
             // below; a 100x100 face gives 140x174.
@@ -55,7 +55,7 @@ namespace HaarDetection
         {
             if (scale < 0 || scale.Equals(ScaleFactor))
             {
-                return new Rect(_faceRect.Location, _faceRect.Size);
+                return _faceRect;
             }
 
             // Converts to the requested scale, the inverse of the factor used when storing.
@@ -67,7 +67,7 @@ namespace HaarDetection
         {
             if (scale < 0 || scale.Equals(ScaleFactor))
             {
-                return new Rect(_photoRect.Location, _photoRect.Size);
+                return _photoRect;
             }
 
             var scaleDiff = scale / ScaleFactor;
@@ -78,7 +78,7 @@ namespace HaarDetection
         {
             if (scale < 0 || scale.Equals(ScaleFactor))
             {
-                return _eyesRects.Select(r => new Rect(r.Location, r.Size)).ToArray();
+                return _eyesRects.ToArray();
             }
             var scaleDiff = scale / ScaleFactor;
             return _eyesRects.Select(r => new Rect(r.Location*scaleDiff, new Size(r.Width*scaleDiff, r.Height*scaleDiff)))
@@ -99,7 +99,7 @@ namespace HaarDetection
         {
             if (scale < 0 || scale.Equals(ScaleFactor))
             {
-                _photoRect = new Rect(newPhotoRect.Location, newPhotoRect.Size);
+                _photoRect = newPhotoRect;
                 return;
             }
 

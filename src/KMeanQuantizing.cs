@@ -11,15 +11,15 @@ namespace HaarDetection
         public static Mat QuantizeTo(this Mat src, int colors)
         {
             // Each pixel becomes one three-component sample row for Kmeans.
-            using (var flatedBGR = src.Reshape(3, src.Rows * src.Cols))
-            using (var flatedBGR32f = new Mat())
+            using (var flattenedBgr = src.Reshape(3, src.Rows * src.Cols))
+            using (var flattenedBgr32f = new Mat())
             using (var labels = new Mat())
             using (var centers = new Mat())
             {
-                flatedBGR.ConvertTo(flatedBGR32f, MatType.CV_32FC3);
+                flattenedBgr.ConvertTo(flattenedBgr32f, MatType.CV_32FC3);
                 // The run stops after 10 iterations or a shift below 1. It makes 3 attempts seeded
                 // with k-means++ and keeps the best one.
-                Cv2.Kmeans(flatedBGR32f, colors, labels, new TermCriteria(CriteriaTypes.MaxIter | CriteriaTypes.Eps, 10, 1), 3, KMeansFlags.PpCenters, centers);
+                Cv2.Kmeans(flattenedBgr32f, colors, labels, new TermCriteria(CriteriaTypes.MaxIter | CriteriaTypes.Eps, 10, 1), 3, KMeansFlags.PpCenters, centers);
                 
                 var dst = src.EmptyClone();
 
