@@ -32,15 +32,12 @@ namespace HaarDetection
                     // The tree cascade is tried first; the alt cascade runs only if it finds
                     // nothing.
                     var obtainedFaces = faceTreeCascade.DetectMultiScale(grayMat, 1.01, 3, 0, new Size(40, 40));
-                    List<Rect> possibleFaces = new List<Rect>();
                     if (obtainedFaces.Length == 0)
                     {
                         obtainedFaces = faceCascade.DetectMultiScale(grayMat, 1.025, 3, 0, new Size(40, 40));
                     }
                     // Only face widths between 30 and 105 pixels on the 300-pixel image are kept.
-                    possibleFaces.AddRange(obtainedFaces.Where(r=> r.Width < 105f && r.Width > 30f));
-
-                    faces = possibleFaces.Select(f=>new DetectedFace(f, stepOneScale)).ToList(); 
+                    faces = obtainedFaces.Where(r=> r.Width < 105f && r.Width > 30f).Select(f=>new DetectedFace(f, stepOneScale)).ToList();
                 }
 
                 //шаг второй. Определяем на лицах глаза
