@@ -80,7 +80,7 @@ namespace HaarDetection
                     var element = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(3, 3));
                     Cv2.MorphologyEx(quantized, quantized, MorphTypes.Dilate, element);
 
-                    // Assumes the quantized image has four channels, as BGRA2GRAY requires.
+                    // The quantized image has three channels, which BGRA2GRAY also accepts.
                     Cv2.CvtColor(quantized, quantized, ColorConversionCodes.BGRA2GRAY);
 
                     Cv2.Threshold(quantized, quantized, 127, 255, ThresholdTypes.Otsu);

@@ -186,8 +186,7 @@ namespace HaarDetection
             using (var lines = new Mat(newSize, srcMat.Type()))
             {
                 Cv2.Resize(srcMat, lines, newSize);
-                // BGRA2GRAY expects four channels, so a three-channel input may need a different
-                // conversion code.
+                // BGRA2GRAY also accepts the three-channel image that ImreadModes.Color gives.
                 Cv2.CvtColor(lines, lines, ColorConversionCodes.BGRA2GRAY);
                 Cv2.GaussianBlur(lines, lines, new Size(3, 3), 1, borderType: BorderTypes.Default);
 
