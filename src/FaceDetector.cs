@@ -8,8 +8,8 @@ namespace HaarDetection
 {
     class FaceDetector
     {
-        private const int StepOneWidth = 300;
-        private const int StepTwoWidth = 600;
+        private const int StepOneLongerSide = 300;
+        private const int StepTwoLongerSide = 600;
 
         public DetectedFace[] Detect(Mat inputMat)
         {
@@ -20,7 +20,7 @@ namespace HaarDetection
                 //шаг первый. Определяем лица
                 using (var grayMat = srcMat.EmptyClone())
                 {
-                    double stepOneScale = (double)StepOneWidth / System.Math.Max(srcMat.Width, srcMat.Height);
+                    double stepOneScale = (double)StepOneLongerSide / System.Math.Max(srcMat.Width, srcMat.Height);
                     
                     Cv2.CvtColor(srcMat, grayMat, ColorConversionCodes.BGRA2GRAY);
                     Cv2.EqualizeHist(grayMat, grayMat);
@@ -45,7 +45,7 @@ namespace HaarDetection
                 {
                     // Eyes are searched at a 600-pixel longer side, double the face step, so face
                     // rects are rescaled to it.
-                    var stepTwoScale = (double)StepTwoWidth/System.Math.Max(srcMat.Width, srcMat.Height);
+                    var stepTwoScale = (double)StepTwoLongerSide/System.Math.Max(srcMat.Width, srcMat.Height);
                     Cv2.CvtColor(srcMat, grayMat, ColorConversionCodes.BGRA2GRAY);
                     Cv2.Resize(grayMat, grayMat, new Size(grayMat.Width*stepTwoScale, grayMat.Height*stepTwoScale), 0, 0,
                         InterpolationFlags.Area);
