@@ -169,7 +169,7 @@ namespace HaarDetection
             }
         }
 
-        const int TextHeight_pix = 600;
+        const int TextSearchLongerSide = 600;
 
         /// <summary>
         /// Returns true when tall text-like blobs clearly outnumber wide ones, false when wide ones
@@ -180,7 +180,7 @@ namespace HaarDetection
         {
             // Scales the image so its longer side is 600 px, which keeps the pixel thresholds
             // below independent of scan resolution. For example, a 3000x2000 scan becomes 600x400.
-            var factor = (double)TextHeight_pix / Math.Max(srcMat.Width, srcMat.Height);
+            var factor = (double)TextSearchLongerSide / Math.Max(srcMat.Width, srcMat.Height);
             var newSize = new Size(srcMat.Width * factor, srcMat.Height * factor);
 
             using (var lines = new Mat(newSize, srcMat.Type()))
